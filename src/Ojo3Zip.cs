@@ -92,7 +92,7 @@ namespace rentaNia {
         /// trailing "/" so the archive records them as directory entries.
         /// </summary>
         private static string GenerateEntryPath(EntryItem ei) {
-            string p = ei.OriginalPath.Replace(ei.ParentDirectory + "\\", "").Slash();
+            string p = ei.OriginalPath.Replace(ei.ParentDirectory + Path.DirectorySeparatorChar, "").Slash();
             if (ei.Type == FileType.Folder) {
                 p += "/";
             }

@@ -1,0 +1,6 @@
+namespace ojo3Utility.Common.IO {
+    public enum FileType {
+        File,
+        Folder
+    }
+}
