@@ -182,9 +182,8 @@ namespace rentaNia {
                 string parent = pathInfo.Directory;
                 string baseName = pathInfo.NameOnly;
                 extractPath = Path.Combine(parent, baseName);
-                // Cuts at the first '.' anywhere in the full path, so a dot in a parent folder
-                // name shortens the path there too.
-                int index = extractPath.IndexOf('.');
+                // Cuts at the first '.' of the archive's own name; dots in parent folders stay.
+                int index = extractPath.IndexOf('.', parent.Length);
                 if (index >= 0) {
                     extractPath = extractPath.Substring(0, index);
                 }
@@ -334,9 +333,7 @@ namespace rentaNia {
             var parent = pi.Directory;
             var baseName = pi.NameOnly;
             string archivePath = Path.Combine(parent, baseName + _archiveExtention);
-            // The temporary file name is joined onto a static field, so each call builds on the
-            // previous call's value.
-            _tmp = Path.Combine(parent, _tmp);
+            _tmp = Path.Combine(parent, Path.GetFileName(_tmp));
             Log.Touch(_tmp);
 
             ProgressEventArgs pe = new ProgressEventArgs();
@@ -479,8 +476,8 @@ namespace rentaNia {
                 if (zipArchive.Entries.Count == 0) {
                     return result;
                 }
-                // Only the first entry is read, looked up again by its name.
-                ZipArchiveEntry zipArchiveEntry = zipArchive.GetEntry(zipArchive.Entries[0].Name);
+                // Only the first entry is read, looked up again by its full name.
+                ZipArchiveEntry zipArchiveEntry = zipArchive.GetEntry(zipArchive.Entries[0].FullName);
                 using (StreamReader streamReader = new StreamReader(zipArchiveEntry.Open(), new UTF8Encoding(false))) {
                     result = streamReader.ReadToEnd();
                 }
@@ -521,7 +518,7 @@ namespace rentaNia {
         }
 
         public static bool IsLzh(string source) {
-            return IsArchive(GetBytes(source, 2), new byte[] { 0x6c, 0x68 });
+            return IsArchive(GetBytes(source, 5).Skip(3).ToArray(), new byte[] { 0x6c, 0x68 });
         }
 
         public static bool IsRar(string source) {
@@ -529,9 +526,7 @@ namespace rentaNia {
         }
 
         public static bool IsArchive(byte[] value1, byte[] value2) {
-            // Compares the lengths and the first two bytes only, so RAR's third byte is never
-            // checked; fewer than two bytes read throws.
-            return value1.Length == value2.Length & value1[0] == value2[0] & value1[1] == value2[1];
+            return value1.SequenceEqual(value2);
         }
 
         public static byte[] GetBytes(string path, int length) {
