@@ -101,8 +101,8 @@ namespace rentaNia {
 
         /// <summary>
         /// Writes every entry into the temporary file first and moves it over the archive path only
-        /// when something was written, so a failed run leaves an existing archive untouched unless
-        /// force deleted it. Returns how many list items were processed, folders included.
+        /// when every file was written, so a failed run leaves an existing archive untouched and
+        /// puts the error in args. Returns how many list items were processed, folders included.
         /// </summary>
         private static int Compress_Internal(string archivePath, List<EntryItem> list, CompressionLevel compressionLevel, ProgressEventArgs args) {
             int count = 0;
@@ -134,24 +134,27 @@ namespace rentaNia {
                         ProgressInvoker.OnProgressChanged(args);
                         EntryWrite(false, item.OriginalPath, entry, FileMode.Open, FileAccess.Read, FileShare.Read);
                     }
-                    catch (Exception) {
-                        // The first failed file ends the loop; entries already added stay in the
-                        // archive and the count covers the failed item too.
+                    catch (Exception ex) {
+                        // The first failed file ends the loop and keeps the partial archive from
+                        // being moved into place; the count covers the failed item too.
+                        args.Exception = ex;
                         break;
                     }
                 }
             }
             try {
                 FileInfo fi = new FileInfo(_tmp);
-                // An empty temporary file means nothing was written, so the target path is left as
-                // it was.
-                if (fi.Length > 0) {
+                // An empty temporary file or a failed entry leaves the target path as it was.
+                if (fi.Length > 0 && args.Exception == null) {
                     // File.Move throws if the target exists, so the old archive must be deleted
                     // first when force is set.
                     if (_force && File.Exists(archivePath)) {
                         File.Delete(archivePath);
                     }
                     File.Move(_tmp, archivePath);
+                }
+                else {
+                    File.Delete(_tmp);
                 }
             }
             catch (Exception ex) {
@@ -247,11 +250,12 @@ namespace rentaNia {
                         i++;
                     }
                 }
-                // An InvalidDataException from a corrupt archive is swallowed, so the path is
-                // still returned without Completed being set.
                 pe.Completed = true;
             }
-            catch (InvalidDataException) {
+            catch (InvalidDataException ex) {
+                // A corrupt archive gives null, like any other error.
+                pe.Exception = ex;
+                return null;
             }
             catch (Exception ex) {
                 pe.Exception = ex;
@@ -342,6 +346,7 @@ namespace rentaNia {
                 _force = force;
 
                 if (File.Exists(archivePath) && !force) {
+                    File.Delete(_tmp);
                     return new FileInfo(archivePath);
                 }
 
@@ -366,7 +371,7 @@ namespace rentaNia {
                 long value1 = entryList.Where(e => e.Type == FileType.File).Select(e => new FileInfo(e.OriginalPath).Length).Sum();
                 Compress_Internal(archivePath, entryList, compressionLevel, pe);
 
-                if (!File.Exists(archivePath)) {
+                if (pe.Exception != null || !File.Exists(archivePath)) {
                     return null;
                 }
 
@@ -507,6 +512,7 @@ namespace rentaNia {
             }
             catch (Exception ex) {
                 Console.WriteLine(ex);
+                throw;
             }
         }
 

@@ -72,8 +72,12 @@ namespace rentaNia {
 
             DateTime old = new DateTime(2000, 1, 1);
             File.SetLastWriteTime(archive.FullName, old);
-            Assert.Equal(old, Ojo3Zip.Compress(new[] { Path.Combine(_root, "dir") }).LastWriteTime);
+            Assert.Equal(old, Ojo3Zip.Compress(new[] { Path.Combine(_root, "dir") + Path.DirectorySeparatorChar }).LastWriteTime);
             Assert.Null(Ojo3Zip.Compress(new[] { Path.Combine(_root, "missing") }));
+            using (File.Open(Path.Combine(_root, "dir", "a.txt"), FileMode.Open, FileAccess.Read, FileShare.None)) {
+                Assert.Null(Ojo3Zip.Compress(new[] { Path.Combine(_root, "dir") }, force: true));
+            }
+            Assert.Equal(old, File.GetLastWriteTime(archive.FullName));
         }
 
         [Fact]
@@ -86,6 +90,7 @@ namespace rentaNia {
             AssertSameFiles(extracted);
             Assert.Null(Ojo3Zip.Extract(MakeFile("text.zip", "not a zip")));
             Assert.Null(Ojo3Zip.Extract(MakeFile("empty.zip", "")));
+            Assert.Null(Ojo3Zip.Extract(MakeFile("bad.zip", "PK, but no archive")));
         }
 
         [Fact]

@@ -26,6 +26,10 @@ namespace ojo3Utility.Common.IO {
 
         public PathInfo(string path) {
             string fullName = Path.GetFullPath(path);
+            // An existing folder given with a trailing separator is named by its last part.
+            if (IsDirectory(fullName)) {
+                fullName = Path.TrimEndingDirectorySeparator(fullName);
+            }
             FullName = (File.Exists(fullName) || IsDirectory(fullName)) ? fullName : null;
             Directory = Path.GetDirectoryName(fullName);
             NameOnly = Path.GetFileNameWithoutExtension(fullName);
