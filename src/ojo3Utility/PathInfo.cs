@@ -26,11 +26,12 @@ namespace ojo3Utility.Common.IO {
 
         public PathInfo(string path) {
             string fullName = Path.GetFullPath(path);
+            bool isDirectory = IsDirectory(fullName);
             // An existing folder given with a trailing separator is named by its last part.
-            if (IsDirectory(fullName)) {
+            if (isDirectory) {
                 fullName = Path.TrimEndingDirectorySeparator(fullName);
             }
-            FullName = (File.Exists(fullName) || IsDirectory(fullName)) ? fullName : null;
+            FullName = (isDirectory || File.Exists(fullName)) ? fullName : null;
             Directory = Path.GetDirectoryName(fullName);
             NameOnly = Path.GetFileNameWithoutExtension(fullName);
         }
