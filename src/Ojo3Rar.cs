@@ -7,8 +7,6 @@ using ojo3Utility.Common.IO;
 using ojo3Utility.Common.Win32;
 using ojo3Utility.Common.Win32.Kernel32;
 
-using VistaZipFile = System.IO.Compression.ZipFile;
-
 using static ojo3Utility.Global.ProgressInvoker;
 
 namespace rentaNia

@@ -10,8 +10,6 @@ using ojo3Utility.Common;
 using ojo3Utility.Global;
 using ojo3Utility.Common.IO;
 
-using VistaZipFile = System.IO.Compression.ZipFile;
-
 using static ojo3Utility.Global.ProgressInvoker;
 using ojo3Utility.Common.Win32;
 
@@ -420,7 +418,7 @@ namespace rentaNia {
                 Directory.CreateDirectory(extract);
             }
 
-            VistaZipFile.ExtractToDirectory(source, extract, Encoding.Default);
+            ZipFile.ExtractToDirectory(source, extract, Encoding.Default);
 
             return extract;
         }
