@@ -219,9 +219,9 @@ namespace rentaNia {
                             i++;
                             continue;
                         }
-                        string dir2 = new PathInfo(path).Directory;
-                        if (!Directory.Exists(dir2)) {
-                            Directory.CreateDirectory(dir2);
+                        string directory = new PathInfo(path).Directory;
+                        if (!Directory.Exists(directory)) {
+                            Directory.CreateDirectory(directory);
                         }
 
                         // Zero-length directory entries only need the folder created above; no
@@ -366,7 +366,7 @@ namespace rentaNia {
                 // Sorting by entry path puts each folder entry before its contents.
                 entryList = entryList.OrderBy(e => e.EntryPath).ToList();
                 // Total uncompressed bytes of the files only, used as the ratio's denominator.
-                long value1 = entryList.Where(e => e.Type == FileType.File).Select(e => new FileInfo(e.OriginalPath).Length).Sum();
+                long totalLength = entryList.Where(e => e.Type == FileType.File).Select(e => new FileInfo(e.OriginalPath).Length).Sum();
                 Compress_Internal(archivePath, entryList, compressionLevel, pe);
 
                 if (pe.Exception != null || !File.Exists(archivePath)) {
@@ -374,16 +374,16 @@ namespace rentaNia {
                 }
 
                 FileInfo info = new FileInfo(archivePath);
-                double value2 = info.Length;
+                double archiveLength = info.Length;
                 var ratio = "";
-                if (value1 > 0) {
+                if (totalLength > 0) {
                     // Percentage saved, e.g. 1000 bytes packed into 250 gives 100 - 25 = 75.00%.
-                    ratio = $" (圧縮率: {100 - (value2 / value1 * 100):F2}%)";
+                    ratio = $" (圧縮率: {100 - (archiveLength / totalLength * 100):F2}%)";
                 }
 
                 pe.Message = new List<string>() {
                     $"保存場所: {archivePath}",
-                    $"ファイルサイズ: {value1.Calculation()}{ratio}",
+                    $"ファイルサイズ: {totalLength.Calculation()}{ratio}",
                     "----------------------------------------------------\n"
                 }.Combine("\n");
                 pe.Completed = true;
@@ -452,10 +452,10 @@ namespace rentaNia {
 
         private static void EntryWrite(bool extract, string file, ZipArchiveEntry e, FileMode fileMode, FileAccess fileAccess, FileShare fileShare) {
             using (FileStream fileStream = new FileStream(file, fileMode, fileAccess, fileShare))
-            using (Stream writer = e.Open()) {
+            using (Stream entryStream = e.Open()) {
                 // The direction depends on extract: extracting copies the entry stream into the
                 // file, compressing copies the file into the entry stream.
-                Log.WriteBin((extract) ? fileStream : writer, (extract) ? writer : fileStream);
+                Log.WriteBin((extract) ? fileStream : entryStream, (extract) ? entryStream : fileStream);
             }
         }
 
