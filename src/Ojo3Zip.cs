@@ -433,7 +433,7 @@ namespace rentaNia {
             int polynomial = 0xA001;    // 0x8005 <- 反転
 
             foreach (byte b in data) {
-                crc ^= unchecked(b);
+                crc ^= b;
                 for (int i = 0; i < 8; i++) {
                     if ((crc & 0x01) == 0x01) {
                         crc >>= 1;
